@@ -4,7 +4,7 @@ using EpochCityBuilder.Economy;
 
 namespace EpochCityBuilder.Construction
 {
-    public readonly struct GridCell : IEquatable<GridCell>
+    public readonly struct GridCell : IEquatable<GridCell>, IComparable<GridCell>
     {
         public GridCell(int x, int z)
         {
@@ -16,6 +16,8 @@ namespace EpochCityBuilder.Construction
         public int Z { get; }
         public bool Equals(GridCell other) { return X == other.X && Z == other.Z; }
         public override bool Equals(object obj) { return obj is GridCell && Equals((GridCell)obj); }
+        /// <summary>Row first, then column (Z, then X).</summary>
+        public int CompareTo(GridCell other) { return Z != other.Z ? Z.CompareTo(other.Z) : X.CompareTo(other.X); }
         /// <summary>
         /// unchecked lets the multiply wrap instead of throwing when the project uses checked
         /// arithmetic.

@@ -43,7 +43,7 @@ namespace EpochCityBuilder.Zoning
             // not change which cells are covered.
             for (int dy = 0; dy < Depth; dy++)
                 for (int dx = 0; dx < Width; dx++)
-                    yield return new GridCell(Cell.X + dx, Cell.Y + dy);
+                    yield return new GridCell(Cell.X + dx, Cell.Z + dy);
         }
     }
 
