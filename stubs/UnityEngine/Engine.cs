@@ -11,7 +11,7 @@ namespace UnityEngine
     /// The stand-in's own host API (not part of Unity): a host or a test boots the engine on a
     /// scene and steps it frame by frame.
     /// </summary>
-    public static class EngineHost
+    public static partial class EngineHost
     {
         static bool initialized;
 
@@ -33,6 +33,8 @@ namespace UnityEngine
             Engine.DestroyAll();
             Engine.pendingScene = null;
             Time.Reset();
+            ResetInput();
+            UIElements.VisualElementScheduler.queue.Clear();
             QuitRequested = false;
             Exceptions.Clear();
             if (initialized)
@@ -50,6 +52,7 @@ namespace UnityEngine
         public static void Step(float unscaledSeconds)
         {
             Time.Advance(unscaledSeconds);
+            NextInputFrame();
             foreach (MonoBehaviour behaviour in Engine.Ordered())
                 if (behaviour.live && !behaviour.started)
                 {
@@ -59,6 +62,7 @@ namespace UnityEngine
             foreach (MonoBehaviour behaviour in Engine.Ordered())
                 if (behaviour.live && behaviour.started)
                     Engine.Send(behaviour, "Update");
+            UIElements.VisualElementScheduler.RunDue();
             foreach (MonoBehaviour behaviour in Engine.Ordered())
                 if (behaviour.live && behaviour.started)
                     Engine.Send(behaviour, "LateUpdate");

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: time, the application, logging, the screen, preferences and JSON.
+// Stand-in for the Unity engine: time, the application, logging, the screen, preferences, JSON and resources.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -104,6 +104,16 @@ namespace UnityEngine
             {
                 throw new ArgumentException("JSON parse error: " + e.Message, nameof(json), e);
             }
+        }
+    }
+
+    /// <summary>Assets read from the <c>Resources</c> folder beside the program: views (UXML) for now.</summary>
+    public static class Resources
+    {
+        public static T Load<T>(string path) where T : Object
+        {
+            string file = Path.Combine(AppContext.BaseDirectory, "Resources", path + ".uxml");
+            return typeof(T) == typeof(UIElements.VisualTreeAsset) && File.Exists(file) ? (T)(Object)UIElements.VisualTreeAsset.Load(file) : null;
         }
     }
 }

@@ -366,7 +366,7 @@ namespace EpochCityBuilder.Construction
             CreateFamilySite(site);
             // The plot is reserved before money changes hands. Every failure path below releases
             // it and destroys the site, so the occupancy grid never holds a dead object.
-            if (!Occupancy.TryOccupyBuilding(BuildingCells(site.Cell, SizeFor(ZoneIndex(ZoneKind.House), site.Turns)), site.Site))
+            if (!Occupancy.TryOccupyBuilding(BuildingCells(site.Cell, SizeFor(ZoneIndex(ZoneKind.Housing), site.Turns)), site.Site))
             {
                 Destroy(site.Site);
                 return false;
@@ -386,7 +386,7 @@ namespace EpochCityBuilder.Construction
                 // Ids are taken only after a successful purchase. A refused family does not use up
                 // a number.
                 nextFamilyId++;
-                ClearTrees(site.Cell, SizeFor(ZoneIndex(ZoneKind.House), site.Turns));
+                ClearTrees(site.Cell, SizeFor(ZoneIndex(ZoneKind.Housing), site.Turns));
                 Message = $"Rodzina {build.Id} kupiła działkę. Miasto otrzymało {build.LandCost} den.";
                 return true;
             }
@@ -411,7 +411,7 @@ namespace EpochCityBuilder.Construction
         }
         void CreateFamilySite(FamilySite site)
         {
-            Vector2Int size = SizeFor(ZoneIndex(ZoneKind.House), site.Turns);
+            Vector2Int size = SizeFor(ZoneIndex(ZoneKind.Housing), site.Turns);
             SampleHeights(site.Cell, size, out float bottom, out _);
             site.Site = new GameObject("Budowa rodziny");
             site.Site.transform.SetParent(transform, false);
@@ -533,9 +533,9 @@ namespace EpochCityBuilder.Construction
                 else
                 {
                     CreateFamilySite(site);
-                    if (!Occupancy.TryOccupyBuilding(BuildingCells(site.Cell, SizeFor(ZoneIndex(ZoneKind.House), site.Turns)), site.Site))
+                    if (!Occupancy.TryOccupyBuilding(BuildingCells(site.Cell, SizeFor(ZoneIndex(ZoneKind.Housing), site.Turns)), site.Site))
                         throw new FormatException("Zajęta działka rodziny.");
-                    ClearTrees(site.Cell, SizeFor(ZoneIndex(ZoneKind.House), site.Turns));
+                    ClearTrees(site.Cell, SizeFor(ZoneIndex(ZoneKind.Housing), site.Turns));
                 }
                 familySites.Add(site);
                 // The id counter is kept above every restored id, so new families never reuse one.
@@ -1094,7 +1094,7 @@ namespace EpochCityBuilder.Construction
             if (painted)
             {
                 RefreshZoneMarkers();
-                Message = kind == ZoneKind.Family
+                Message = kind == ZoneKind.PrivateHousing
                     ? "Działka na sprzedaż. Rodzina podejmie zakup przy rozliczeniu dnia, jeśli wystarczy jej oszczędności."
                     : "Wyznaczono strefę. Rozwój przy następnym rozliczeniu dnia, jeśli wystarczy środków.";
             }
@@ -1122,7 +1122,7 @@ namespace EpochCityBuilder.Construction
             if (!CanBuild) return;
             // Each plot is rechecked for terrain at development time. Family plots start a family
             // project; other plots are placed and paid for from the treasury.
-            int built = zones.Develop(Occupancy, p => ZoneTerrain(p, out _) && (p.Kind == ZoneKind.Family ? TryStartFamilyBuild(p) : TryPlace(ZoneIndex(p.Kind), new Vector2Int(p.Cell.X, p.Cell.Z), p.Turns)));
+            int built = zones.Develop(Occupancy, p => ZoneTerrain(p, out _) && (p.Kind == ZoneKind.PrivateHousing ? TryStartFamilyBuild(p) : TryPlace(ZoneIndex(p.Kind), new Vector2Int(p.Cell.X, p.Cell.Z), p.Turns)));
             if (built > 0) { RefreshZoneMarkers(); Message = $"Rozwój stref: {built} nowych budynków."; }
         }
 

@@ -616,7 +616,7 @@ namespace EpochCityBuilder.UI
             {
                 string id = ZoningPlan.BuildingId(placement.SelectedZone);
                 placement.Economy.TryGetPrice(id, out long price);
-                if (placement.SelectedZone == ZoneKind.Private)
+                if (placement.SelectedZone == ZoneKind.PrivateHousing)
                     details.text = "Rodzina: grunt 50 den. + dom " + Format(price) + " den. z własnych 300 den.";
                 else
                     details.text = "Strefa 0 den. • budynek " + Format(price) + " den. • do 1 / dzień";
