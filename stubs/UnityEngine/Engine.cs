@@ -13,7 +13,7 @@ namespace UnityEngine
     /// </summary>
     public static partial class EngineHost
     {
-        static bool initialized;
+        static readonly HashSet<Assembly> initialized = new HashSet<Assembly>();
 
         /// <summary>Exceptions that scripts threw; the loop logs them and goes on, as Unity does.</summary>
         public static List<Exception> Exceptions { get; } = new List<Exception>();
@@ -27,7 +27,10 @@ namespace UnityEngine
             set => Application.persistentDataPath = value;
         }
 
-        /// <summary>Ends whatever ran before and loads <paramref name="firstScene"/>.</summary>
+        /// <summary>
+        /// Ends whatever ran before and loads <paramref name="firstScene"/>. The game's start-up
+        /// methods run once, at the first boot that finds their assembly loaded.
+        /// </summary>
         public static void Boot(string firstScene)
         {
             Engine.DestroyAll();
@@ -37,15 +40,10 @@ namespace UnityEngine
             UIElements.VisualElementScheduler.queue.Clear();
             QuitRequested = false;
             Exceptions.Clear();
-            if (initialized)
-            {
-                SceneManager.Load(firstScene);
-                return;
-            }
-            initialized = true;
-            RunInitializers(RuntimeInitializeLoadType.BeforeSceneLoad);
+            List<Assembly> fresh = GameAssemblies().Where(initialized.Add).ToList();
+            RunInitializers(fresh, RuntimeInitializeLoadType.BeforeSceneLoad);
             SceneManager.Load(firstScene);
-            RunInitializers(RuntimeInitializeLoadType.AfterSceneLoad);
+            RunInitializers(fresh, RuntimeInitializeLoadType.AfterSceneLoad);
         }
 
         /// <summary>One frame: Start, Update, LateUpdate, then the frame's destroys and a pending scene load.</summary>
@@ -75,13 +73,14 @@ namespace UnityEngine
             }
         }
 
-        static void RunInitializers(RuntimeInitializeLoadType loadType)
+        /// <summary>The game's assemblies are the ones built against the engine.</summary>
+        static IEnumerable<Assembly> GameAssemblies() => AppDomain.CurrentDomain.GetAssemblies().Where(assembly =>
+            assembly.GetReferencedAssemblies().Any(reference => reference.Name == typeof(EngineHost).Assembly.GetName().Name));
+
+        static void RunInitializers(List<Assembly> assemblies, RuntimeInitializeLoadType loadType)
         {
-            // The game's assemblies are the ones built against the engine.
-            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+            foreach (Assembly assembly in assemblies)
             {
-                if (!assembly.GetReferencedAssemblies().Any(reference => reference.Name == typeof(EngineHost).Assembly.GetName().Name))
-                    continue;
                 Type[] types;
                 try { types = assembly.GetTypes(); }
                 catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }

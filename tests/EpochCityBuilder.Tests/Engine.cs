@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using EpochCityBuilder.Bootstrap;
 using UnityEngine;
 using Xunit;
 
@@ -13,6 +14,8 @@ namespace EpochCityBuilder.Tests
     {
         public static void Boot(string scene)
         {
+            // Loaded before the boot, as the player loads the game's assemblies.
+            _ = typeof(SceneBootstrap).Assembly;
             EngineHost.PersistentDataPath = Path.Combine(Path.GetTempPath(), "ecb-tests-" + Guid.NewGuid().ToString("N"));
             EngineHost.Boot(scene);
         }
@@ -22,5 +25,8 @@ namespace EpochCityBuilder.Tests
             for (float t = 0f; t < seconds - 1e-4f; t += frame)
                 EngineHost.Step(frame);
         }
+
+        /// <summary>The shown text of the named label, button or field.</summary>
+        public static string Text(string name) => EngineHost.Shown().Find(e => e.name == name).text;
     }
 }
