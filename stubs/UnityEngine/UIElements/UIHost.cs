@@ -11,11 +11,19 @@ namespace UnityEngine
     {
         /// <summary>
         /// Clicks the element of that name, or else the first shown button or clickable element
-        /// whose text (or a label inside it) reads <paramref name="target"/>.
+        /// whose text (or a label inside it) reads <paramref name="target"/>. "A/B" clicks B (a
+        /// name, a text or a .class) in the nearest part around A that holds one, such as the pin
+        /// of a card: "Dom/.ep-pinbtn".
         /// </summary>
         public static void Click(string target)
         {
-            VisualElement element = Find(target, e => e is Button || e.clickable != null) ?? throw new InvalidOperationException("Nothing to click: " + target + ".");
+            Func<VisualElement, bool> clickable = e => e is Button || e.clickable != null;
+            int slash = target.IndexOf('/');
+            VisualElement element = slash < 0 ? Find(target, clickable) : Around(Find(target.Substring(0, slash), e => e is TextElement), target.Substring(slash + 1));
+            if (element == null)
+                throw new InvalidOperationException("Nothing to click: " + target + ".");
+            if (!element.enabledInHierarchy)
+                throw new InvalidOperationException(target + " is disabled.");
             if (element is Button button)
                 button.Click();
             else if (element.clickable != null)
@@ -70,6 +78,18 @@ namespace UnityEngine
             return found;
         }
 
+        static VisualElement Around(VisualElement anchor, string part)
+        {
+            for (VisualElement scope = anchor; scope != null; scope = scope.parent)
+            {
+                foreach (VisualElement element in Below(scope))
+                    if (element != scope && element.Shown && (element.name == part || element is TextElement text && text.text == part
+                        || part.StartsWith(".") && element.ClassListContains(part.Substring(1))))
+                        return element;
+            }
+            return null;
+        }
+
         static bool Reads(VisualElement element, string text)
         {
             if (element is TextElement own && own.text == text)
@@ -82,19 +102,23 @@ namespace UnityEngine
 
         static IEnumerable<VisualElement> Elements()
         {
-            var stack = new Stack<VisualElement>();
             foreach (UIDocument document in Object.FindObjectsByType<UIDocument>(FindObjectsSortMode.None))
+                if (document.rootVisualElement != null && document.enabled)
+                    foreach (VisualElement element in Below(document.rootVisualElement))
+                        yield return element;
+        }
+
+        /// <summary>The element and all below it, in tree order.</summary>
+        static IEnumerable<VisualElement> Below(VisualElement top)
+        {
+            var stack = new Stack<VisualElement>();
+            stack.Push(top);
+            while (stack.Count > 0)
             {
-                if (document.rootVisualElement == null || !document.enabled)
-                    continue;
-                stack.Push(document.rootVisualElement);
-                while (stack.Count > 0)
-                {
-                    VisualElement element = stack.Pop();
-                    yield return element;
-                    for (int i = element.Children.Count - 1; i >= 0; i--)
-                        stack.Push(element.Children[i]);
-                }
+                VisualElement element = stack.Pop();
+                yield return element;
+                for (int i = element.Children.Count - 1; i >= 0; i--)
+                    stack.Push(element.Children[i]);
             }
         }
     }
