@@ -277,17 +277,9 @@ namespace UnityEngine
     {
         Color[] pixels;
 
-        public Texture2D(int width, int height)
-        {
-            this.width = width;
-            this.height = height;
-            pixels = new Color[width * height];
-        }
+        public Texture2D(int width, int height) { pixels = new Color[width * height]; }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height) { }
-
-        public int width { get; }
-        public int height { get; }
 
         public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
 

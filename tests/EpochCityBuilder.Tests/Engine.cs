@@ -20,6 +20,8 @@ namespace EpochCityBuilder.Tests
         {
             // Loaded before the boot, as the player loads the game's assemblies.
             _ = typeof(SceneBootstrap).Assembly;
+            if (Directory.Exists(EngineHost.PersistentDataPath) && EngineHost.PersistentDataPath.Contains("ecb-tests-"))
+                Directory.Delete(EngineHost.PersistentDataPath, true);
             EngineHost.PersistentDataPath = Path.Combine(Path.GetTempPath(), "ecb-tests-" + Guid.NewGuid().ToString("N"));
             EngineHost.Boot(scene);
         }
