@@ -11,15 +11,6 @@ namespace EpochCityBuilder.Tests
     // G18 lamplighters, G19 citizens.
     public class CityLifeTests
     {
-        static BuildingPlacement City(int roadFrom, int roadTo)
-        {
-            var placement = Engine.NewCity();
-            placement.SelectRoad();
-            Engine.Drag(placement, new GridCell(roadFrom, 30), new GridCell(roadTo, 30));
-            placement.CancelTool();
-            return placement;
-        }
-
         /// <summary>Runs the game until the clock reads <paramref name="time"/> days on from this day's start (the next day if already past).</summary>
         static void RunTo(BuildingPlacement placement, double time)
         {
@@ -30,7 +21,7 @@ namespace EpochCityBuilder.Tests
         [Fact]
         public void DaySettlementTaxesResidentsChargesUpkeepAndReportsWhatIsUnpaid()
         {
-            var placement = City(24, 40);
+            var placement = Engine.CityWithRoad(24, 40);
             placement.TryPlace(0, new Vector2Int(26, 31), 0);
             placement.TryPlace(0, new Vector2Int(30, 31), 0);
             placement.TryPlace(2, new Vector2Int(34, 31), 0);
@@ -138,7 +129,7 @@ namespace EpochCityBuilder.Tests
         [Fact]
         public void LamplightersLightLampsAtNightAndTheyFadeAtDawn()
         {
-            var placement = City(30, 31);
+            var placement = Engine.CityWithRoad(30, 31);
             Assert.True(placement.ManualLampLighting);
             Assert.Equal(3, placement.LampCount);
             Assert.All(placement.LampSpots, spot => Assert.Equal(0f, placement.LampLit(spot)));
@@ -157,7 +148,7 @@ namespace EpochCityBuilder.Tests
         [Fact]
         public void CitizensWalkConnectedRoadsUpToResidentsAndTheVisibleLimit()
         {
-            var placement = City(28, 34);
+            var placement = Engine.CityWithRoad(28, 34);
             placement.TryPlace(0, new Vector2Int(30, 31), 0);
             Engine.Run(12.1f);
             var citizens = placement.Citizens;

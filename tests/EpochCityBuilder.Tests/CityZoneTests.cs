@@ -8,15 +8,6 @@ namespace EpochCityBuilder.Tests
     // G9 zones, G10 family plots.
     public class CityZoneTests
     {
-        static BuildingPlacement CityWithRoad()
-        {
-            var placement = Engine.NewCity();
-            placement.SelectRoad();
-            Engine.Drag(placement, new GridCell(24, 30), new GridCell(40, 30));
-            placement.CancelTool();
-            return placement;
-        }
-
         /// <summary>A zone card of the flyout, opened first if it is closed.</summary>
         static void PickZone(string card)
         {
@@ -34,7 +25,7 @@ namespace EpochCityBuilder.Tests
         [Fact]
         public void ZonesArePaintedBesideRoadsRemovedAndDevelopOnePlotPerKindADay()
         {
-            var placement = CityWithRoad();
+            var placement = Engine.CityWithRoad(24, 40);
             long cash = placement.Economy.Balance;
             PickZone("Mieszkaniowa");
             Assert.True(placement.ZoneToolSelected);
@@ -73,7 +64,7 @@ namespace EpochCityBuilder.Tests
         [Fact]
         public void FamilyBuysItsPlotBuildsInStagesAndMovesIn()
         {
-            var placement = CityWithRoad();
+            var placement = Engine.CityWithRoad(24, 40);
             PickZone("Działka rodzinna");
             Engine.ClickAt(Engine.Ground(placement, 30, 32));
             Assert.Equal(ZoneKind.PrivateHousing, Assert.Single(placement.Zones).Kind);

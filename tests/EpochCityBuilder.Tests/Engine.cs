@@ -72,6 +72,16 @@ namespace EpochCityBuilder.Tests
             EngineHost.Step(Frame);
         }
 
+        /// <summary>A new city with a road along row 30, from column <paramref name="fromX"/> to <paramref name="toX"/>.</summary>
+        public static BuildingPlacement CityWithRoad(int fromX, int toX)
+        {
+            var placement = NewCity();
+            placement.SelectRoad();
+            Drag(placement, new GridCell(fromX, 30), new GridCell(toX, 30));
+            placement.CancelTool();
+            return placement;
+        }
+
         /// <summary>Drags the road tool from one cell to another.</summary>
         public static void Drag(BuildingPlacement placement, GridCell from, GridCell to)
         {
