@@ -132,6 +132,12 @@ namespace EpochCityBuilder.Tests
             var placement = Engine.CityWithRoad(30, 31);
             Assert.True(placement.ManualLampLighting);
             Assert.Equal(3, placement.LampCount);
+            // Lamps in slots 0, 1 and 3: a lamplighter stands in its lamp's own road cell.
+            Assert.All(placement.LampSpots, spot =>
+            {
+                Vector3 stand = placement.LampStandPoint(spot);
+                Assert.Equal(spot.Cell, new GridCell(Mathf.FloorToInt(stand.x / 8f), Mathf.FloorToInt(stand.z / 8f)));
+            });
             Assert.All(placement.LampSpots, spot => Assert.Equal(0f, placement.LampLit(spot)));
             var lamplighters = Engine.Find<Lamplighters>();
 

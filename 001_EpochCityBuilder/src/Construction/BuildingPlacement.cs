@@ -699,7 +699,7 @@ namespace EpochCityBuilder.Construction
                 lamp.transform.localPosition = new Vector3(basePoint.x - 4f, 0f, basePoint.y - 4f);
                 lamp.transform.localRotation = Quaternion.LookRotation(new Vector3(facing.x, 0f, facing.y));
                 // A point on the sidewalk between the pole and the road.
-                Vector2 onSidewalk = basePoint + facing * (LampReach[era] + 0.55f) + new Vector2(facing.y, facing.x) * 0.6f;
+                Vector2 onSidewalk = basePoint + facing * (LampReach[era] + 0.55f) + new Vector2(Mathf.Abs(facing.y), Mathf.Abs(facing.x)) * 0.6f;
                 var contact = tile.transform.TransformPoint(new Vector3(onSidewalk.x - 4f, 0.01f, onSidewalk.y - 4f));
                 var spot = new LampSpot(cell, slot);
                 lamps[spot] = (lamp.transform, contact);
