@@ -73,6 +73,7 @@ namespace Player
                     EngineHost.SetKey(words[1], true);
                     Step(1);
                     EngineHost.SetKey(words[1], false);
+                    Step(1);
                     return "key " + words[1];
                 case "hold":
                 case "release" when words[1] != "left" && words[1] != "right":
