@@ -18,7 +18,6 @@ namespace UnityEngine.UIElements
     {
         internal readonly PanelSettings settings;
         internal readonly HashSet<string> hiddenClasses;
-        internal VisualElement focused;
 
         internal Panel(PanelSettings settings, HashSet<string> hiddenClasses)
         {

@@ -113,11 +113,8 @@ namespace UnityEngine.UIElements
 
         public void SetEnabled(bool value) => enabledSelf = value;
 
-        public void Focus()
-        {
-            if (focusable && panel is Panel owner)
-                owner.focused = this;
-        }
+        // Keyboard focus is not kept: the player types into a field by its name.
+        public void Focus() { }
 
         public void RegisterCallback<TEventType>(EventCallback<TEventType> callback)
         {
