@@ -72,18 +72,21 @@ namespace EpochCityBuilder.Simulation
             if (currentDay < 1) throw new ArgumentOutOfRangeException(nameof(currentDay));
             if (normalizedTimeOfDay < 0d || normalizedTimeOfDay >= 1d || double.IsNaN(normalizedTimeOfDay))
                 throw new ArgumentOutOfRangeException(nameof(normalizedTimeOfDay));
+            // A fresh clock starts at day 1 and time 0, so time that the old one has run is not
+            // added to the restored time.
+            clock = null;
             EnsureClock();
             // The clock keeps its own day count, so the restored day is held as an offset instead
             // of rewinding the clock.
             dayOffset = currentDay - clock.CurrentDay;
-            // Advancing by a fraction below one day cannot fire DayElapsed, so restoring never
-            // settles a day.
+            // Advancing the fresh clock by a fraction below one day cannot fire DayElapsed, so
+            // restoring never settles a day.
             if (normalizedTimeOfDay > 0) clock.Advance(normalizedTimeOfDay * secondsPerDay);
         }
 
         /// <summary>
         /// Built lazily so serialized fields are read after Unity deserializes them; later edits to
-        /// rates or secondsPerDay are not picked up.
+        /// rates or secondsPerDay are picked up only when RestoreTime builds it anew.
         /// </summary>
         private GameClock EnsureClock()
         {

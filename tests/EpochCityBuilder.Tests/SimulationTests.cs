@@ -88,6 +88,8 @@ namespace EpochCityBuilder.Tests
         public void RestoredTimeKeepsItsDayAndErasFollowTheCalendar()
         {
             var (_, simulation) = City(new Treasury(0), () => new BuildingGroup[0]);
+            // Three quarters into day 1, as when a save is loaded during play.
+            simulation.Tick(45f);
             simulation.RestoreTime(5, 0.5);
             Assert.Equal(5, simulation.CurrentDay);
             Assert.Equal(0.5, simulation.NormalizedTimeOfDay, 6);
