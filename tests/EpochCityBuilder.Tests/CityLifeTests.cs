@@ -3,6 +3,7 @@ using EpochCityBuilder.Citizens;
 using EpochCityBuilder.Construction;
 using EpochCityBuilder.World;
 using UnityEngine;
+using UnityEngine.Rendering;
 using Xunit;
 
 namespace EpochCityBuilder.Tests
@@ -122,6 +123,8 @@ namespace EpochCityBuilder.Tests
             Assert.Equal(0.6f, sun.color.r, 3);
             Assert.True(sun.transform.forward.y < -0.5f);
             Assert.True(RenderSettings.ambientLight.b < noonAmbient);
+            // The blended colour is the ambient only in flat mode.
+            Assert.Equal(AmbientMode.Flat, RenderSettings.ambientMode);
             Assert.True(RenderSettings.fogColor.g < noonFog.g);
             Assert.True(RenderSettings.fog);
         }

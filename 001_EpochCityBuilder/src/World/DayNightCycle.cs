@@ -69,8 +69,8 @@ namespace EpochCityBuilder.World
                 RenderSettings.skybox = sky;
             }
 
-            // Ambient comes from the skybox.
-            RenderSettings.ambientMode = AmbientMode.Skybox;
+            // Ambient is one flat colour, which Apply blends through the day, night and dawn.
+            RenderSettings.ambientMode = AmbientMode.Flat;
 
             // fogDensity is read only here, so later edits in the inspector take effect only after
             // a reload.

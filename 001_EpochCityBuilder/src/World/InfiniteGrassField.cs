@@ -251,7 +251,7 @@ namespace EpochCityBuilder.World
             expired.Clear();
             foreach (KeyValuePair<Vector2Int, GameObject> entry in tiles)
             {
-                if (Vector2.Distance(entry.Key * tileSize, position) > radius + tileSize)
+                if (Vector2.Distance((Vector2)entry.Key * tileSize, position) > radius + tileSize)
                 {
                     expired.Add(entry.Key);
                 }
