@@ -127,6 +127,9 @@ namespace EpochCityBuilder.Tests
             Assert.Equal(AmbientMode.Flat, RenderSettings.ambientMode);
             Assert.True(RenderSettings.fogColor.g < noonFog.g);
             Assert.True(RenderSettings.fog);
+            // The sky is configured before Awake, so the cycle animates its copy of it.
+            Assert.Equal("Niebo", RenderSettings.skybox?.name);
+            Assert.True(RenderSettings.skybox.HasProperty("_Daylight"));
         }
 
         [Fact]
