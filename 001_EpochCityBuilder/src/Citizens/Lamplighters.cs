@@ -313,8 +313,8 @@ namespace EpochCityBuilder.Citizens
                 Vector3 local = self.position - placement.transform.position;
                 // Turns world position into the grid cell using an 8-unit cell, relative to the
                 // placement origin.
-                lighter.Cell = new GridCell(Mathf.FloorToInt(local.x / 8f),
-                    Mathf.FloorToInt(local.z / 8f));
+                lighter.Cell = new GridCell(Mathf.FloorToInt(local.x / BuildingPlacement.CellSize),
+                    Mathf.FloorToInt(local.z / BuildingPlacement.CellSize));
                 // Reaching the last route point of a targeted route switches to lighting and turns
                 // the walker toward the lamp.
                 if (lighter.Next >= lighter.Route.Count && lighter.Target is LampSpot lamp)

@@ -46,7 +46,7 @@ namespace EpochCityBuilder.Construction
         readonly Dictionary<LampSpot, (Transform lamp, Vector3 point)> lamps = new();
         readonly Dictionary<LampSpot, float> lampLit = new();
         int limitsBuildings = -1, limitsRoads = -1;
-        float buildRadius = 400f;
+        float buildRadius = (float)CityLimits.BaseBuildRadius;
         IReadOnlyList<(double X, double Z)> towns;
         LineRenderer limitRing;
         GridOccupancy occupancy;
@@ -338,7 +338,7 @@ namespace EpochCityBuilder.Construction
         /// Game time in units of 60 per day. For example, day 3 at half past its length gives (3 -
         /// 1 + 0.5) * 60 = 150.
         /// </summary>
-        double PrivateTime => simulation == null ? 0d : (simulation.CurrentDay - 1 + simulation.NormalizedTimeOfDay) * 60d;
+        double PrivateTime => simulation == null ? 0d : (simulation.CurrentDay - 1 + simulation.NormalizedTimeOfDay) * FamilyBuild.ReferenceDay;
         public int FamilyOwnerOf(GameObject home) => home != null && familyHomes.TryGetValue(home, out var family) ? family.Build.Id : 0;
         public int PrivateProjectCount => familySites.Count;
 
@@ -374,7 +374,7 @@ namespace EpochCityBuilder.Construction
             // If TryBuy throws, the reservation is undone and the exception is rethrown unchanged.
             try
             {
-                if (!FamilyBuild.TryBuy(nextFamilyId, 300L, 50L, cost, PrivateTime, economy.Treasury, out var build))
+                if (!FamilyBuild.TryBuy(nextFamilyId, FamilyBuild.ArrivalSavings, FamilyBuild.PlotPrice, cost, PrivateTime, economy.Treasury, out var build))
                 {
                     Occupancy.ReleaseBuilding(site.Site);
                     Destroy(site.Site);
@@ -454,7 +454,7 @@ namespace EpochCityBuilder.Construction
                 // they still count in PrivateProjectCount and are saved.
                 if (site.Home != null)
                     continue;
-                site.Build.AdvanceTo(now, 60d);
+                site.Build.AdvanceTo(now, FamilyBuild.ReferenceDay);
                 if (site.Build.Complete)
                 {
                     // The site's cells are released before RestoreBuilding claims the same cells
@@ -473,14 +473,14 @@ namespace EpochCityBuilder.Construction
                 }
                 for (int i = 0; i < site.Stages.Length; i++)
                     site.Stages[i].SetActive(i <= site.Build.Stage);
-                bool working = FamilyBuild.IsWorking(now, 60d);
+                bool working = FamilyBuild.IsWorking(now, FamilyBuild.ReferenceDay);
                 site.Worker.SetActive(working);
                 if (working)
                     site.Arm.localRotation = Quaternion.Euler((float)Math.Sin(now * 8d) * 50f, 0f, 0f);
                 string stage = site.Build.Stage switch { 0 => "Fundamenty", 1 => "Konstrukcja", 2 => "Ściany", _ => "Dach" };
                 // Work is shown as a percentage of 36. For example, Work 18 shows 50%. Only the
                 // last unfinished site reaches the status line.
-                PrivateHousingStatus = $"Rodzina {site.Build.Id} · {stage} {(int)(site.Build.Work / 36.0 * 100.0)}% · {(working ? "Pracuje" : "Odpoczywa")}";
+                PrivateHousingStatus = $"Rodzina {site.Build.Id} · {stage} {(int)(site.Build.Work / FamilyBuild.RequiredWork * 100.0)}% · {(working ? "Pracuje" : "Odpoczywa")}";
             }
         }
         public List<FamilyProjectState> CaptureFamilyProjects()
@@ -1227,7 +1227,7 @@ namespace EpochCityBuilder.Construction
                 {
                     Vector3 local = position - world.transform.position;
                     return Occupancy.IsOccupied(new GridCell(Mathf.FloorToInt(local.x / CellSize), Mathf.FloorToInt(local.z / CellSize)))
-                        || NearTown(position, 140d);
+                        || NearTown(position, CityLimits.TownRadius);
                 };
         }
 

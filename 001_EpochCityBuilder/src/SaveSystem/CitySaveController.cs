@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using EpochCityBuilder.Construction;
 using EpochCityBuilder.Persistence;
+using EpochCityBuilder.PrivateHousing;
 using EpochCityBuilder.World;
 using EpochCityBuilder.Zoning;
 using UnityEngine;
@@ -134,7 +135,7 @@ namespace EpochCityBuilder.SaveSystem
             bool unbounded = placement.UnboundedGrid;
             // A bounded grid has one cell per 8 map units, and the map is at least 64 units, e.g.
             // MapSize 100 gives 12 cells and MapSize 40 gives 8.
-            int boundedGridSize = Mathf.FloorToInt(Mathf.Max(64f, state.MapSize) / 8f);
+            int boundedGridSize = Mathf.FloorToInt(Mathf.Max(64f, state.MapSize) / BuildingPlacement.CellSize);
             var occupied = new HashSet<(int X, int Z)>();
             // Without a population system, house occupancy and family size have no upper limit.
             int capacity = placement.Population == null ? int.MaxValue : placement.Population.HouseCapacity;
@@ -197,7 +198,7 @@ namespace EpochCityBuilder.SaveSystem
 
             var projectIds = new HashSet<int>();
             // Game clock in seconds, assuming 60 per day, e.g. day 3 at 0.5 gives 150.
-            double now = ((state.CurrentDay - 1) + state.NormalizedTimeOfDay) * 60.0;
+            double now = ((state.CurrentDay - 1) + state.NormalizedTimeOfDay) * FamilyBuild.ReferenceDay;
             foreach (FamilyProjectState project in state.FamilyProjects)
             {
                 // Family ids must be unique because owners are matched to projects by id.
@@ -205,12 +206,12 @@ namespace EpochCityBuilder.SaveSystem
                     || project.Members < 1 || project.Members > capacity
                     || project.RotationSteps < 0 || project.RotationSteps > 3)
                     throw new FormatException("Nieprawidłowa rodzina w zapisie.");
-                EpochCityBuilder.PrivateHousing.FamilyBuild restoredBuild;
+                FamilyBuild restoredBuild;
                 try
                 {
                     // Restore rejects inconsistent finances or progress with ArgumentException or
                     // OverflowException, which are reported as a save format error.
-                    restoredBuild = EpochCityBuilder.PrivateHousing.FamilyBuild.Restore(
+                    restoredBuild = FamilyBuild.Restore(
                         project.Id, project.InitialSavings,
                         project.Savings, project.LandCost, project.BuildCost, project.Work,
                         project.ObservedTime);

@@ -25,7 +25,7 @@ namespace EpochCityBuilder.UI
 
         private readonly List<ToolEntry> entries = new List<ToolEntry>();
         private readonly List<RailCategory> categories = new List<RailCategory>();
-        private readonly VisualElement[] slotElements = new VisualElement[10];
+        private readonly VisualElement[] slotElements = new VisualElement[HotbarModel.SlotCount];
 
         private VisualElement stats;
         private VisualElement feedback;
@@ -215,7 +215,7 @@ namespace EpochCityBuilder.UI
             string[] zoneNames = { "Mieszkaniowa", "Handlowa", "Przemysłowa", "Działka rodzinna" };
             // The zone index is cast to ZoneKind when selected, so the order of zoneNames must
             // match that enum.
-            for (int z = 0; z < 4; z++)
+            for (int z = 0; z < zoneNames.Length; z++)
                 entries.Add(new ToolEntry { Id = "zone." + z, Display = zoneNames[z], Category = "Zones",
                     Zone = z, PriceKnown = true });
         }
@@ -420,7 +420,7 @@ namespace EpochCityBuilder.UI
         private void RebuildHotbar()
         {
             hotbarRow.Clear();
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < HotbarModel.SlotCount; i++)
             {
                 string id = hotbarModel.IdAt(i);
                 ToolEntry entry = id != null ? FindEntry(id) : null;
@@ -488,7 +488,7 @@ namespace EpochCityBuilder.UI
         /// <summary>
         /// A cell is 8 m per side, so a 2×3 footprint shows "16 × 24 m".
         /// </summary>
-        private static string FormatSize(Vector2Int cells) { return (cells.x * 8f) + " × " + (cells.y * 8f) + " m"; }
+        private static string FormatSize(Vector2Int cells) { return (cells.x * BuildingPlacement.CellSize) + " × " + (cells.y * BuildingPlacement.CellSize) + " m"; }
 
         private void OnBalanceChanged(TreasuryTransaction change)
         {

@@ -48,7 +48,7 @@ namespace EpochCityBuilder.UI
             store = new SaveFileStore(System.IO.Path.Combine(UnityEngine.Application.persistentDataPath, "saves"));
             var loadButton = root.Q<Button>("loadButton");
             // The load button only reflects whether a save existed when the menu opened.
-            bool hasSave = store.Exists("miasto");
+            bool hasSave = store.Exists(CitySaveController.Slot);
             loadButton.SetEnabled(hasSave);
             if (!hasSave) loadButton.text = "Wczytaj miasto (brak zapisu)";
             loadButton.clicked += LoadCity;
@@ -125,7 +125,7 @@ namespace EpochCityBuilder.UI
         private void LoadCity()
         {
             EpochCityBuilder.Persistence.CityState state;
-            try { state = store.Load("miasto"); }
+            try { state = store.Load(CitySaveController.Slot); }
             catch (Exception exception) when (exception is IOException || exception is System.FormatException || exception is System.ArgumentException)
             {
                 feedback.text = "Nie udało się wczytać zapisu: " + exception.Message;
