@@ -54,6 +54,6 @@ namespace EpochCityBuilder.PrivateHousing
             this.Work = Math.Min(RequiredWork, this.Work + Math.Max(0, gained)); ObservedTime = now;
         }
         private static double Accumulated(double time, double day)
-        { double Days = Math.Floor(time / day), Seconds = time - Days * day; return Days * day * 0.5 + Math.Max(0, Math.Min(day * 0.5, Seconds - day * 0.1)); }
+        { double days = Math.Floor(time / day), seconds = time - days * day; return days * day * 0.5 + Math.Max(0, Math.Min(day * 0.5, seconds - day * 0.1)); }
     }
 }

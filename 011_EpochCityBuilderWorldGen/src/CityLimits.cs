@@ -61,19 +61,19 @@ namespace EpochCityBuilder.WorldGen
 
             // A random starting bearing, so the evenly spread towns are not always aligned to the
             // same axis.
-            double release = rng.NextDouble() * 2 * Math.PI;
+            double bearing = rng.NextDouble() * 2 * Math.PI;
             var list = new List<(double x, double z)>();
             for (int i = 0; i < count; i++)
             {
                 // Spread around the compass with jitter...
-                double angle = release + i * 2 * Math.PI / count + (rng.NextDouble() - 0.5) * 0.8;
+                double angle = bearing + i * 2 * Math.PI / count + (rng.NextDouble() - 0.5) * 0.8;
                 // Initial distance is 1300 to 2200 units; each water step below adds 60 more.
                 double dist = 1300 + rng.NextDouble() * 900;
                 // Starts at the plateau centre so the variables are assigned even though the loop
                 // always runs at least once.
                 double x = startX, z = startZ;
                 // ...pushing outward until the town stands well clear of the water.
-                for (int fall = 0; fall < 30; fall++)
+                for (int attempt = 0; attempt < 30; attempt++)
                 {
                     x = startX + Math.Cos(angle) * dist;
                     z = startZ + Math.Sin(angle) * dist;

@@ -60,10 +60,10 @@ namespace EpochCityBuilder.WorldGen
             double slope = Gradient(x, z, seed, LakeField);
             // Up to 0.2 is added to the lake level near the start (1 - open = 1 inside the dry
             // radius), fading to nothing once rivers are fully open.
-            double downHill = (1.0 - open) * 0.2;
+            double levelRaise = (1.0 - open) * 0.2;
             // Positive where the field is below the level; dividing by the slope turns the field
             // gap into an approximate distance.
-            double lake = (LakeLevel + downHill - LakeField(seed, x, z))
+            double lake = (LakeLevel + levelRaise - LakeField(seed, x, z))
                         / Math.Max(slope, 1e-4);
             // Water is wherever either the river or the lake term is negative.
             double d = Math.Min(river, lake);

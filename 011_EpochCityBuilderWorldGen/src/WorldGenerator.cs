@@ -181,10 +181,10 @@ namespace EpochCityBuilder.WorldGen
                 for (int a = 0; a < 16; a++)
                 {
                     var angle = a * Math.PI / 8;
-                    float t = Sample(h, n,
+                    float height = Sample(h, n,
                         bestU + radius * (float)Math.Cos(angle),
                         bestV + radius * (float)Math.Sin(angle));
-                    if (t < rim) rim = t;
+                    if (height < rim) rim = height;
                 }
                 lakes.Add(new LakePlan(bestU, bestV, radius, rim));
             }
@@ -311,7 +311,7 @@ namespace EpochCityBuilder.WorldGen
 
                 // Steepest descent, with the tilt pulling towards tilt edge
                 // and a little randomness so parallel rivers don't merge.
-                int bestDx = -1;
+                int bestDirection = -1;
                 float bestScore = float.MaxValue;
                 for (int d = 0; d < 8; d++)
                 {
@@ -328,16 +328,16 @@ namespace EpochCityBuilder.WorldGen
                         + 0.003f * (float)rng.NextDouble();
                     // Odd directions in Dx/Dz are the diagonals.
                     if ((d & 1) == 1) score += 0.0005f; // gentle preference for straight runs
-                    if (score < bestScore) { bestScore = score; bestDx = d; }
+                    if (score < bestScore) { bestScore = score; bestDirection = d; }
                 }
-                if (bestDx < 0)
+                if (bestDirection < 0)
                 {
                     // Visited cells stay marked, so backing up never retries the same dead end.
                     path.RemoveAt(path.Count - 1); // dead end: back up and retry
                     continue;
                 }
 
-                int ni = ci + Dx[bestDx], nj = cj + Dz[bestDx];
+                int ni = ci + Dx[bestDirection], nj = cj + Dz[bestDirection];
                 visited[nj, ni] = true;
                 path.Add(nj * n + ni);
             }

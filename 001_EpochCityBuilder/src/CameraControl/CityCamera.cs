@@ -188,9 +188,9 @@ namespace EpochCityBuilder.CameraControl
             // the focus.
             if (!clampToWorld && FocusLimit != null)
             {
-                Vector3 maximum = FocusLimit(focus);
-                focus.x = maximum.x;
-                focus.z = maximum.z;
+                Vector3 limited = FocusLimit(focus);
+                focus.x = limited.x;
+                focus.z = limited.z;
             }
 
             if (clampToWorld)

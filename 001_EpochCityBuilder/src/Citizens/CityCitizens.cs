@@ -184,7 +184,7 @@ namespace EpochCityBuilder.Citizens
                     { hasConnectedRoad = true; break; }
             }
             // Deterministic epochs may represent days or seconds of simulated time in one rendered frame.
-            float distance = Mathf.Min(scaledSeconds, 1f);
+            float seconds = Mathf.Min(scaledSeconds, 1f);
             // No more figures are shown than there are residents, and never more than the visible
             // limit.
             int wanted = Mathf.Min(visualLimit, population.TotalPopulation);
@@ -201,7 +201,7 @@ namespace EpochCityBuilder.Citizens
                 }
 
                 bool fresh = !walker.Active;
-                if (walker.Active && !walker.Advance(distance * Mathf.Max(0f, WalkSpeed), isRoad))
+                if (walker.Active && !walker.Advance(seconds * Mathf.Max(0f, WalkSpeed), isRoad))
                     fresh = true; // reached a dead end → respawn on the road network
                 // When spawning fails the figure stays hidden but its walker is not stopped, so it
                 // tries again next frame.
@@ -227,7 +227,7 @@ namespace EpochCityBuilder.Citizens
                 // A segment with almost no horizontal length keeps the last facing, so
                 // LookRotation never gets a zero vector.
                 if (heading.sqrMagnitude > 0.001f) avatar.Root.transform.rotation = Quaternion.LookRotation(heading);
-                avatar.Phase += distance * 7f;
+                avatar.Phase += seconds * 7f;
                 float swing = Mathf.Sin(avatar.Phase) * 24f;
                 for (var limb = 0; limb < 4; limb++)
                     avatar.Limbs[limb].localRotation = Quaternion.Euler(swing * (limb % 2 == 0 ? 1f : -1f) * (limb < 2 ? -1f : 1f), 0f, 0f);

@@ -264,12 +264,12 @@ namespace EpochCityBuilder.Construction
             float radius = BuildRadius;
             // The ring floats 0.25 m above the surface height at the centre. This assumes level
             // ground, which UnboundedGrid implies.
-            float sea = world.SurfaceHeight(world.Center) + 0.25f;
+            float ringHeight = world.SurfaceHeight(world.Center) + 0.25f;
             Vector3 center = world.Center;
             for (int i = 0; i < 96; i++)
             {
                 float a = i * Mathf.PI * 2f / 96f;
-                limitRing.SetPosition(i, new Vector3(center.x + Mathf.Cos(a) * radius, sea,
+                limitRing.SetPosition(i, new Vector3(center.x + Mathf.Cos(a) * radius, ringHeight,
                     center.z + Mathf.Sin(a) * radius));
             }
         }
@@ -684,10 +684,10 @@ namespace EpochCityBuilder.Construction
             // Lamps sit only on even rows or columns, on sides with no neighbouring road. Slot 2
             // (left side) is dropped when slot 0 (bottom side) already stands, so a corner tile
             // does not get two poles at the same corner.
-            bool[] corner = { evenX && down, evenX && up, evenZ && left && !(evenX && down), evenZ && right };
+            bool[] hasLamp = { evenX && down, evenX && up, evenZ && left && !(evenX && down), evenZ && right };
             for (int slot = 0; slot < 4; slot++)
             {
-                if (!corner[slot])
+                if (!hasLamp[slot])
                     continue;
                 var basePoint = SlotBase[slot];
                 var facing = SlotFacing[slot];
@@ -1438,10 +1438,10 @@ namespace EpochCityBuilder.Construction
             root.transform.SetParent(transform, false);
             // Ground within 0.15 m counts as level. The model is then set just above the highest
             // sample and gets no slab.
-            bool stepped = top - bottom <= FlatTolerance;
+            bool levelGround = top - bottom <= FlatTolerance;
             // On uneven ground the root is raised by FlatTolerance, and the slab below fills the
             // gap down to the terrain.
-            root.transform.position = CellCenter(cell, footprint, stepped ? top + 0.02f : top + FlatTolerance);
+            root.transform.position = CellCenter(cell, footprint, levelGround ? top + 0.02f : top + FlatTolerance);
             root.transform.rotation = Quaternion.Euler(0f, turns * 90f, 0f);
             // A building may come in several models; the cell decides which,
             // so a place always looks the same.
@@ -1475,7 +1475,7 @@ namespace EpochCityBuilder.Construction
             // would only stick out around it. Elsewhere the written size is
             // not the mesh: a wall runs a hair past its centre, so the slab
             // is laid from the model's own bounds, or it hangs past the wall.
-            if (stepped) return root;
+            if (levelGround) return root;
             Vector2 pad = new Vector2(building.FootprintCells.x * CellSize - .3f, building.FootprintCells.y * CellSize - .3f);
             var renderers = root.GetComponentsInChildren<Renderer>();
             if (renderers.Length > 0)
@@ -1497,9 +1497,9 @@ namespace EpochCityBuilder.Construction
             Destroy(slab.GetComponent<Collider>());
             // The slab spans from the root down to 0.2 m below the lowest sample. For example, top
             // 3, bottom 1: root at 3.15, slab 2.35 tall, reaching 0.8.
-            float height2 = top - bottom + .35f;
-            slab.transform.localPosition = new Vector3(0f, -height2 / 2f, 0f);
-            slab.transform.localScale = new Vector3(pad.x, height2, pad.y);
+            float slabHeight = top - bottom + .35f;
+            slab.transform.localPosition = new Vector3(0f, -slabHeight / 2f, 0f);
+            slab.transform.localScale = new Vector3(pad.x, slabHeight, pad.y);
             slab.GetComponent<Renderer>().sharedMaterial = foundationMaterial;
             return root;
         }

@@ -354,11 +354,11 @@ namespace EpochCityBuilder.World
             // its tile.
             waterFields[coord] = field;
 
-            var renderer = new GameObject("Woda");
-            renderer.transform.SetParent(tile, false);
-            renderer.transform.localPosition = new Vector3(0f, 0.03f, 0f);
-            renderer.AddComponent<MeshFilter>().sharedMesh = tileMesh;
-            var meshRenderer = renderer.AddComponent<MeshRenderer>();
+            var water = new GameObject("Woda");
+            water.transform.SetParent(tile, false);
+            water.transform.localPosition = new Vector3(0f, 0.03f, 0f);
+            water.AddComponent<MeshFilter>().sharedMesh = tileMesh;
+            var meshRenderer = water.AddComponent<MeshRenderer>();
             meshRenderer.sharedMaterial = waterMaterial;
             meshRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 
@@ -395,7 +395,7 @@ namespace EpochCityBuilder.World
             for (int i = 0; i < count; i++)
             {
                 // Trees keep 3 units inside each tile edge so their crowns stay on their own tile.
-                float to = tileSize / 2f - 3f;
+                float spread = tileSize / 2f - 3f;
 
                 var tree = new GameObject("Tree");
                 tree.transform.SetParent(tile, false);
@@ -403,9 +403,9 @@ namespace EpochCityBuilder.World
                 // The tile already sits on the ground, so the offset only lifts the trunk's foot
                 // slightly.
                 var offset = new Vector3(
-                    ((float)random.NextDouble() * 2f - 1f) * to,
+                    ((float)random.NextDouble() * 2f - 1f) * spread,
                     0.05f,
-                    ((float)random.NextDouble() * 2f - 1f) * to);
+                    ((float)random.NextDouble() * 2f - 1f) * spread);
 
                 // Roads, buildings and the sea are off limits, so a rejected spot is removed
                 // rather than replaced.
@@ -464,10 +464,10 @@ namespace EpochCityBuilder.World
             // is tested for overlap with the map square that starts at Origin.
             Vector3 origin = world.Origin;
             float half = tileSize / 2f;
-            float left = coord.x * tileSize;
-            float top = coord.y * tileSize;
-            return left + half > origin.x && left - half < origin.x + world.MapSize &&
-                   top + half > origin.z && top - half < origin.z + world.MapSize;
+            float centreX = coord.x * tileSize;
+            float centreZ = coord.y * tileSize;
+            return centreX + half > origin.x && centreX - half < origin.x + world.MapSize &&
+                   centreZ + half > origin.z && centreZ - half < origin.z + world.MapSize;
         }
 
         // A flat quad whose texture repeats every 12 units.
@@ -476,7 +476,7 @@ namespace EpochCityBuilder.World
             float half = size / 2f;
             // For example, a 64-unit tile gives UVs of about 5.33, and the Repeat wrap mode tiles
             // the texture that many times.
-            float tiles = size / 12f;
+            float repeats = size / 12f;
 
             var mesh = new Mesh { name = "Grass tile" };
             mesh.vertices = new[]
@@ -486,7 +486,7 @@ namespace EpochCityBuilder.World
             };
             mesh.uv = new[]
             {
-                Vector2.zero, new Vector2(0f, tiles), new Vector2(tiles, tiles), new Vector2(tiles, 0f)
+                Vector2.zero, new Vector2(0f, repeats), new Vector2(repeats, repeats), new Vector2(repeats, 0f)
             };
             // The winding runs clockwise when seen from above, so the face points up in Unity's
             // left-handed convention.

@@ -122,10 +122,10 @@ public sealed class SeededTerrain : MonoBehaviour
                 var height = 0.12f + (broad * 0.48f) + (fine * 0.08f);
 
                 // Flatten out toward a plateau in the middle of the map, while keeping the noise outside it.
-                var corner = Vector2.Distance(new Vector2(ux, uz), Vector2.one * 0.5f);
+                var fromCentre = Vector2.Distance(new Vector2(ux, uz), Vector2.one * 0.5f);
                 // Zero inside plateauRadius of the centre, rising smoothly to one over the next
                 // 0.13 of the map. With the default 0.17 the ground is fully noisy from 0.30 out.
-                var plateau = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(plateauRadius, plateauRadius + 0.13f, corner));
+                var plateau = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(plateauRadius, plateauRadius + 0.13f, fromCentre));
                 // 0.3 is the plateau height and matches the flat canvas, so turning flatGround on
                 // gives the same centre level.
                 heights[z, x] = Mathf.Lerp(0.3f, height, plateau);
