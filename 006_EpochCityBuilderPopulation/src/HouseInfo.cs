@@ -1,5 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
-
 namespace EpochCityBuilder.Population;
 
 /// <summary>Read-only snapshot of one registered house.</summary>
@@ -12,7 +10,6 @@ public readonly struct HouseInfo
         Occupants = occupants;
     }
 
-    [SuppressMessage("Design", "CA1056:URI-like properties should not be strings", Justification = "A house id is an opaque identifier, not a URI.")]
     public string Id { get; }
 
     public int Capacity { get; }

@@ -51,7 +51,7 @@ namespace EpochCityBuilder.PrivateHousing
             // The difference of two running totals counts only working-hours time, even when the
             // interval crosses several day boundaries.
             double gained = Accumulated(now, secondsPerDay) - Accumulated(ObservedTime, secondsPerDay);
-            this.Work = Math.Min(RequiredWork, this.Work + Math.Max(0, gained)); ObservedTime = now;
+            Work = Math.Min(RequiredWork, Work + Math.Max(0, gained)); ObservedTime = now;
         }
         private static double Accumulated(double time, double day)
         { double days = Math.Floor(time / day), seconds = time - days * day; return days * day * 0.5 + Math.Max(0, Math.Min(day * 0.5, seconds - day * 0.1)); }

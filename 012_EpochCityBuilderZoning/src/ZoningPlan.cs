@@ -33,7 +33,7 @@ namespace EpochCityBuilder.Zoning
         /// скільки клітин займає зона на полотні (<see cref="Cells"/>).</summary>
         public ZonePlot(ZoneKind kind, GridCell cell, int width, int depth, int turns)
         {
-            this.Kind = kind; this.Cell = cell; this.Width = width; this.Depth = depth; this.Turns = turns;
+            Kind = kind; Cell = cell; Width = width; Depth = depth; Turns = turns;
         }
 
         /// <summary>Покриті клітини в порядку (dy, dx) — детермінізм заселяння.</summary>

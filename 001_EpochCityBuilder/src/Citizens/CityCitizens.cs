@@ -20,7 +20,7 @@ namespace EpochCityBuilder.Citizens
         private readonly List<GridCell> roads = new List<GridCell>();
         private readonly List<Material> materials = new List<Material>();
         private BuildingPlacement placement;
-        private EpochCityBuilder.PopulationScene.CityPopulation population;
+        private CityPopulation population;
         private System.Func<GridCell, bool> isRoad;
         private Mesh cube;
         private int visualLimit;
@@ -49,7 +49,7 @@ namespace EpochCityBuilder.Citizens
 
         public bool IsActive(int index) => pool[index].Root.activeSelf;
 
-        public void Configure(BuildingPlacement source, EpochCityBuilder.PopulationScene.CityPopulation residents, int limit)
+        public void Configure(BuildingPlacement source, CityPopulation residents, int limit)
         {
             placement = source;
             population = residents;

@@ -820,7 +820,7 @@ namespace EpochCityBuilder.Construction
                 if (tile != null) tile.SetActive(false);
         }
 
-        bool TryRoadQuote(System.Collections.Generic.List<GridCell> path, out long cost, out string reason)
+        bool TryRoadQuote(List<GridCell> path, out long cost, out string reason)
         {
             if (!Occupancy.TryQuoteRoad(path, roadCostPerCell, out cost, out reason)) return false;
             foreach (var cell in path)
@@ -884,7 +884,7 @@ namespace EpochCityBuilder.Construction
             tile.transform.localScale = usePrefab ? Vector3.one : new Vector3(CellSize, thickness, CellSize);
         }
 
-        void CommitRoad(System.Collections.Generic.List<GridCell> path)
+        void CommitRoad(List<GridCell> path)
         {
             if (!CanBuild || (PointerOverUI?.Invoke() ?? false)) return;
             if (!TryRoadQuote(path, out var cost, out var reason)) { Message = reason; return; }
@@ -895,7 +895,7 @@ namespace EpochCityBuilder.Construction
             // succeeds.
             newTiles.SetActive(false);
             newTiles.transform.SetParent(transform, false);
-            var newCells = new System.Collections.Generic.List<GridCell>();
+            var newCells = new List<GridCell>();
             // Only cells not yet road are tracked, each once. A path that crosses itself is not
             // spawned twice.
             foreach (var cell in path)
@@ -1376,7 +1376,7 @@ namespace EpochCityBuilder.Construction
             // is not repeated every call.
             if (!featuresLooked)
             {
-                worldFeatures = UnityEngine.Object.FindAnyObjectByType<WorldFeatures>();
+                worldFeatures = FindAnyObjectByType<WorldFeatures>();
                 featuresLooked = true;
             }
             var mask = worldFeatures != null ? worldFeatures.Plan?.WaterMask : null;

@@ -222,7 +222,7 @@ namespace EpochCityBuilder.UI
 
         private static string FallbackCategory(string id)
         {
-            return id == "house" ? "Housing" : id == "shop" || id == "workshop" ? "Industry" : "Industry";
+            return id == "house" ? "Housing" : "Industry";
         }
 
         private ToolEntry FindEntry(string id)
@@ -438,7 +438,7 @@ namespace EpochCityBuilder.UI
 
             // Keys map slots 0..8 to labels "1".."9" and slot 9 to "0", matching the digit row
             // order used in HandleHotkeys.
-            Label key = new Label((index + 1) % 10 == 0 ? "0" : ((index + 1) % 10).ToString());
+            Label key = new Label(((index + 1) % 10).ToString());
             key.AddToClassList("ep-keytag");
             key.AddToClassList("slot-key");
             key.pickingMode = PickingMode.Ignore;

@@ -45,7 +45,7 @@ namespace EpochCityBuilder.UI
             uiScale = root.Q<Slider>("scaleSlider");
             invert = root.Q<Toggle>("invertToggle");
             root.Q<Button>("newGameButton").clicked += ShowNewGame;
-            store = new SaveFileStore(System.IO.Path.Combine(UnityEngine.Application.persistentDataPath, "saves"));
+            store = new SaveFileStore(Path.Combine(Application.persistentDataPath, "saves"));
             var loadButton = root.Q<Button>("loadButton");
             // The load button only reflects whether a save existed when the menu opened.
             bool hasSave = store.Exists(CitySaveController.Slot);
@@ -124,9 +124,9 @@ namespace EpochCityBuilder.UI
 
         private void LoadCity()
         {
-            EpochCityBuilder.Persistence.CityState state;
+            CityState state;
             try { state = store.Load(CitySaveController.Slot); }
-            catch (Exception exception) when (exception is IOException || exception is System.FormatException || exception is System.ArgumentException)
+            catch (Exception exception) when (exception is IOException || exception is FormatException || exception is ArgumentException)
             {
                 feedback.text = "Nie udało się wczytać zapisu: " + exception.Message;
                 feedback.RemoveFromClassList("hidden");

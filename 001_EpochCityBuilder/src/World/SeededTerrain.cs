@@ -111,8 +111,8 @@ public sealed class SeededTerrain : MonoBehaviour
             {
                 // Dividing by 256, one less than Resolution, puts the last row and column at
                 // exactly 1, so u and v span the whole map edge to edge.
-                var ux = x / (float)256;
-                var uz = z / (float)256;
+                var ux = x / (Resolution - 1f);
+                var uz = z / (Resolution - 1f);
 
                 // Low octaves for the landscape itself; one high octave for the roughness.
                 var broad = Mathf.PerlinNoise(offsetX + (ux * 3.2f), offsetZ + (uz * 3.2f));
