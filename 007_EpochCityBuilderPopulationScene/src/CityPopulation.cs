@@ -7,8 +7,8 @@ using EpochCityBuilder.Population;
 namespace EpochCityBuilder.PopulationScene
 {
     /// <summary>
-    /// Scene driver for the population model. Placement counts come from the
-    /// PlacementSystem event. Houses are recognised by building id; each one
+    /// Scene driver for the population model. Placements come from
+    /// BuildingPlacement. Houses are recognised by building id; each one
     /// becomes a registry house with the configured capacity. A steady settle
     /// tick then fills capacity one arrival wave at a time.
     /// </summary>
@@ -46,7 +46,7 @@ namespace EpochCityBuilder.PopulationScene
         public int HouseCapacity => houseCapacity;
 
         /// <summary>
-        /// Wire to PlacementSystem.OnBuildingPlaced. A house registers with
+        /// Called by BuildingPlacement for each placed building. A house registers with
         /// zero occupants and fills over the next settle waves; anything else
         /// is ignored.
         /// </summary>
@@ -97,7 +97,7 @@ namespace EpochCityBuilder.PopulationScene
         }
 
         /// <summary>
-        /// Wire to PlacementSystem.OnBuildingRemoved. Unknown roots are ignored.
+        /// Called by BuildingPlacement for each removed building. Unknown roots are ignored.
         /// </summary>
         public void OnBuildingRemoved(GameObject root)
         {

@@ -156,8 +156,8 @@ namespace EpochCityBuilder.UI
 
         private void StartGame()
         {
-            // A seed text that does not parse is replaced by a random seed in 1 to 999999, and the
-            // random value is drawn even when the text is valid.
+            // An empty seed text is replaced by a random seed in 1 to 999999, and the random value
+            // is drawn even when the text is given.
             PendingWorld.Set(new WorldPlan(NewGamePlanner.ParseSeed(seedField.value, random.Next(1, 1000000)), NewGamePlanner.MapSizeFor(selectedSize)));
             SceneManager.LoadScene(GameSceneName);
         }
