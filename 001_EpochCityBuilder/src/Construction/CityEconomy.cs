@@ -1,46 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using EpochCityBuilder.Economy;
 using UnityEngine;
 
 namespace EpochCityBuilder.Construction
 {
-    /// <summary>Border lamp position: cell <see cref="Cell"/> and slot 0..3 around the block corner.</summary>
-    public readonly struct LampSpot : IEquatable<LampSpot>
-    {
-        /// <summary>
-        /// The slot is stored as given; no range check keeps it within 0..3.
-        /// </summary>
-        public LampSpot(GridCell cell, int slot) { Cell = cell; Slot = slot; }
-
-        public GridCell Cell { get; }
-        public int Slot { get; }
-
-        public bool Equals(LampSpot other) => Cell.Equals(other.Cell) && Slot == other.Slot;
-        public override bool Equals(object obj) => obj is LampSpot other && Equals(other);
-        /// <summary>
-        /// Slot is expected in 0..3, so multiplying the cell hash by 4 keeps the four slots of one
-        /// cell apart before they are combined with other cells.
-        /// </summary>
-        public override int GetHashCode() => Cell.GetHashCode() * 4 + Slot;
-    }
-
-    [Serializable]
-    public sealed class PlaceableBuilding
-    {
-        public string Id;
-        public string DisplayName;
-        public Vector2Int FootprintCells;
-        public GameObject Prefab;
-
-        /// <summary>Dropdown grouping of the building.</summary>
-        public string Category;
-
-        /// <summary>Alternative 3D models of the building.</summary>
-        public GameObject[] Variants;
-    }
-
     /// <summary>
     /// One entry per building type; Awake rejects a blank BuildingId, a duplicate ID or a Cost of
     /// zero or less.
