@@ -8,7 +8,7 @@ using Xunit;
 
 namespace EpochCityBuilder.Tests
 {
-    // G7 placing buildings, G8 roads, G11 undo, G12 inspecting.
+    // Placing buildings, roads, undo, inspecting.
     public class BuildTests
     {
         static GridCell C(int x, int z) => new GridCell(x, z);

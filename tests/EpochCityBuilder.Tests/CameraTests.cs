@@ -5,7 +5,7 @@ using Xunit;
 
 namespace EpochCityBuilder.Tests
 {
-    // G6 camera, G24 the grass field around the camera.
+    // Camera, the grass field around the camera.
     public class CameraTests
     {
         static void Hold(string key, float seconds)

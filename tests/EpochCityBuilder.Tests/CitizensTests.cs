@@ -5,7 +5,7 @@ using Xunit;
 
 namespace EpochCityBuilder.Tests
 {
-    // L5: RoadWalker.
+    // RoadWalker.
     public class CitizensTests
     {
         [Fact]

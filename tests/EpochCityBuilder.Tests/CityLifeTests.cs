@@ -8,8 +8,8 @@ using Xunit;
 
 namespace EpochCityBuilder.Tests
 {
-    // G13 day settlement, G14 population, G15 calendar, G16 game speed, G17 day and night,
-    // G18 lamplighters, G19 citizens.
+    // Day settlement, population, calendar, game speed, day and night,
+    // lamplighters, citizens.
     public class CityLifeTests
     {
         /// <summary>Runs the game until the clock reads <paramref name="time"/> days on from this day's start (the next day if already past).</summary>

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace EpochCityBuilder.Tests
 {
-    // G9 zones, G10 family plots.
+    // Zones, family plots.
     public class CityZoneTests
     {
         /// <summary>A zone card of the flyout, opened first if it is closed.</summary>

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace EpochCityBuilder.Tests
 {
-    // L4: GridOccupancy.
+    // GridOccupancy.
     public class ConstructionTests
     {
         static GridCell C(int x, int z) => new GridCell(x, z);

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace EpochCityBuilder.Tests
 {
-    // L1: Treasury, BudgetPolicy + BudgetStep, DailyLedger, GameClock.
+    // Treasury, BudgetPolicy + BudgetStep, DailyLedger, GameClock.
     public class EconomyTests
     {
         static KeyValuePair<string, long> Rate(string id, long amount) => new KeyValuePair<string, long>(id, amount);

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace EpochCityBuilder.Tests
 {
-    // G25 flat ground: the terrain's serialized setting, set as Unity's serializer would.
+    // Flat ground: the terrain's serialized setting, set as Unity's serializer would.
     public class FlatGroundTests
     {
         [Fact]

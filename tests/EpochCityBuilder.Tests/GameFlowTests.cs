@@ -3,7 +3,7 @@ using Xunit;
 
 namespace EpochCityBuilder.Tests
 {
-    // L2: NewGamePlanner and PendingWorld.
+    // NewGamePlanner and PendingWorld.
     public class GameFlowTests
     {
         [Fact]

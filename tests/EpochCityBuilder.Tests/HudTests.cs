@@ -8,7 +8,7 @@ using Xunit;
 
 namespace EpochCityBuilder.Tests
 {
-    // G20 the HUD's rail, cards and hotbar; G21 the pause menu.
+    // The HUD's rail, cards and hotbar; the pause menu.
     public class HudTests
     {
         static bool ShowsText(string text) => EngineHost.Shown().Exists(e => e.text == text);

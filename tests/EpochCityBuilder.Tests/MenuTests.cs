@@ -7,7 +7,7 @@ using Xunit;
 
 namespace EpochCityBuilder.Tests
 {
-    // G1 start, G2 new game, G3 menu settings, G5 exit and quit, G23 back to the menu.
+    // Start, new game, menu settings, exit and quit, back to the menu.
     public class MenuTests
     {
         static void Menu()

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace EpochCityBuilder.Tests
 {
-    // L3: HousingRegistry.
+    // HousingRegistry.
     public class PopulationTests
     {
         [Fact]

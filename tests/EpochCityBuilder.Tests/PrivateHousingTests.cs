@@ -5,7 +5,7 @@ using Xunit;
 
 namespace EpochCityBuilder.Tests
 {
-    // L6: FamilyBuild.
+    // FamilyBuild.
     public class PrivateHousingTests
     {
         [Fact]

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace EpochCityBuilder.Tests
 {
-    // G22 saving and loading in the city, G4 loading from the main menu.
+    // Saving and loading in the city, loading from the main menu.
     public class SaveTests
     {
         static string SaveFile => Path.Combine(EngineHost.PersistentDataPath, "saves", CitySaveController.Slot + ".json");

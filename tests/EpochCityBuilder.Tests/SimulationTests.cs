@@ -8,7 +8,7 @@ using Xunit;
 
 namespace EpochCityBuilder.Tests
 {
-    // L7 (GameCalendar), CityPopulation and CitySimulation through the engine loop.
+    // GameCalendar, CityPopulation and CitySimulation through the engine loop.
     public class SimulationTests
     {
         static (CityPopulation, CitySimulation) City(Treasury treasury, Func<IReadOnlyList<BuildingGroup>> census)

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace EpochCityBuilder.Tests
 {
-    // L8: HotbarModel.
+    // HotbarModel.
     public class UICoreTests
     {
         [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace EpochCityBuilder.Tests
 {
-    // L9: WorldGenerator, CityLimits, InfiniteWater, WorldNoise.
+    // WorldGenerator, CityLimits, InfiniteWater, WorldNoise.
     public class WorldGenTests
     {
         static float[,] BaseHeights(int n)

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace EpochCityBuilder.Tests
 {
-    // L10: ZoningPlan.
+    // ZoningPlan.
     public class ZoningTests
     {
         static ZonePlot Plot(ZoneKind kind, int x, int z) => new ZonePlot(kind, new GridCell(x, z), 2, 2, 0);
